@@ -1,0 +1,55 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace AshenSpire.Launcher.Tests;
+
+/// <summary>
+/// The built launcher copied into a folder of its own, with the stand-in release server serving a
+/// release of the stand-in game.
+/// </summary>
+public sealed class Harness : IDisposable
+{
+    static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "ashen-spire-" + Guid.NewGuid().ToString("N"));
+    public readonly string Url;
+    readonly Process server;
+    public string Launcher => Path.Combine(Root, "launcher");
+    public string Release => Path.Combine(Root, "release");
+    public Harness(string tag)
+    {
+        foreach (var file in Directory.GetFiles(Bin).Select(Path.GetFileName)) {
+            if (file.EndsWith(".dll") || file.StartsWith("ashen-spire-launcher.")) Copy(file, Launcher);
+            if (file.StartsWith("ashen-spire.")) Copy(file, Path.Combine(Release, "ashen-spire-windows"));
+        }
+        Publish(tag);
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start(); Url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/"; port.Stop();
+        server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Bin, "ReleaseServer.exe")}\" \"{Release}\" {new Uri(Url).Port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        server.StandardOutput.ReadLine();
+        Write("releases.url", Url + "repos/ashen-spire/ashen-spire/releases/latest");
+        Directory.CreateDirectory(Path.Combine(Root, "tmp"));
+    }
+    static void Copy(string file, string folder) => File.Copy(Path.Combine(Bin, file), Path.Combine(Directory.CreateDirectory(folder).FullName, file));
+    public void Publish(string tag) => File.WriteAllText(Path.Combine(Release, "release.json"), $$"""{"tag_name": "{{tag}}", "name": "Release {{tag}}", "body": "# Notes"}""");
+    public string Read(string path) => File.ReadAllText(Path.Combine(Launcher, path));
+    public void Write(string path, string text) => File.WriteAllText(Path.Combine(Launcher, path), text);
+    /// <summary>
+    /// Starts the launcher as a user does, with a temp folder that does not hold it unless tmp says
+    /// otherwise; gives its exit code.
+    /// </summary>
+    public int Run(string arguments, string? tmp = null, params (string Name, string Value)[] environment)
+    {
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Launcher, "ashen-spire-launcher.exe")}\" {arguments}") { UseShellExecute = false };
+        info.EnvironmentVariables["TMPDIR"] = tmp ?? Path.Combine(Root, "tmp");
+        foreach (var (name, value) in environment) info.EnvironmentVariables[name] = value;
+        using var process = Process.Start(info)!;
+        if (!process.WaitForExit(60000)) { process.Kill(); throw new TimeoutException("The launcher did not exit: " + arguments); }
+        return process.ExitCode;
+    }
+    public void Dispose()
+    {
+        server.Kill(); server.Dispose();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
