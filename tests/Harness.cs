@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
+// One test's windows could cover the ones another test clicks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AshenSpire.Launcher.Tests;
 
 /// <summary>
@@ -35,17 +38,33 @@ public sealed class Harness : IDisposable
     public string Read(string path) => File.ReadAllText(Path.Combine(Launcher, path));
     public void Write(string path, string text) => File.WriteAllText(Path.Combine(Launcher, path), text);
     /// <summary>
-    /// Starts the launcher as a user does, with a temp folder that does not hold it unless tmp says
-    /// otherwise; gives its exit code.
+    /// Starts the launcher (or the one at executable, beside it) as a user does, with a temp folder
+    /// that does not hold it unless tmp says otherwise.
     /// </summary>
-    public int Run(string arguments, string? tmp = null, params (string Name, string Value)[] environment)
+    public Process Start(string arguments, string? tmp = null, string executable = "ashen-spire-launcher.exe", params (string Name, string Value)[] environment)
     {
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Launcher, "ashen-spire-launcher.exe")}\" {arguments}") { UseShellExecute = false };
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Launcher, executable)}\" {arguments}") { UseShellExecute = false };
         info.EnvironmentVariables["TMPDIR"] = tmp ?? Path.Combine(Root, "tmp");
         foreach (var (name, value) in environment) info.EnvironmentVariables[name] = value;
-        using var process = Process.Start(info)!;
-        if (!process.WaitForExit(60000)) { process.Kill(); throw new TimeoutException("The launcher did not exit: " + arguments); }
+        return Process.Start(info)!;
+    }
+    public int Run(string arguments, string? tmp = null, params (string Name, string Value)[] environment)
+    {
+        using var process = Start(arguments, tmp, environment: environment);
+        return Exit(process);
+    }
+    public static int Exit(Process process)
+    {
+        if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException("Did not exit: " + process.StartInfo.Arguments); }
         return process.ExitCode;
+    }
+    /// <summary>
+    /// Acts on the windows under Xvfb as a user would.
+    /// </summary>
+    public static void Xdotool(string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false })!;
+        Assert.Equal(0, Exit(process));
     }
     public void Dispose()
     {

@@ -37,7 +37,7 @@ internal static class Program
         // it.
         if (Path.GetFileName(target) != "ashen-spire-launcher.exe" || !current.Equals(Path.Combine(root, ".launcher-next", "ashen-spire-launcher.exe"), StringComparison.OrdinalIgnoreCase)) throw new IOException("Unexpected launcher update location.");
         // Waits up to 30 s; ArgumentException means the old process already exited.
-        try { using var old = Process.GetProcessById(process); if (!old.WaitForExit(30000)) throw new IOException("Close the old launcher before updating."); } catch (ArgumentException) { }
+        try { using var old = Process.GetProcessById(process); if (!SpinWait.SpinUntil(() => old.HasExited, 30000)) throw new IOException("Close the old launcher before updating."); } catch (ArgumentException) { }
         var backup = target + ".previous"; var replacement = Path.Combine(root, ".launcher-replacement");
         // The staged executable is running, so a copy is what gets moved into place.
         File.Copy(current, replacement, true);
