@@ -26,9 +26,10 @@ public sealed class Harness : IDisposable
             if (file.StartsWith("ashen-spire.")) Copy(file, Path.Combine(Release, "ashen-spire-windows"));
         }
         Publish(tag);
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start(); Url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/"; port.Stop();
-        server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Bin, "ReleaseServer.exe")}\" \"{Release}\" {new Uri(Url).Port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        Url = $"http://127.0.0.1:{port}/";
+        server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Bin, "ReleaseServer.exe")}\" \"{Release}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         server.StandardOutput.ReadLine();
         Write("releases.url", Url + "repos/ashen-spire/ashen-spire/releases/latest");
         Directory.CreateDirectory(Path.Combine(Root, "tmp"));
