@@ -36,6 +36,27 @@ public sealed class JobTests
         Assert.Contains("Game closed immediately", launcher.Read("launcher.log"));
     }
     [Fact]
+    public void AGameThatFailsToStartLeavesTheCheckWorking()
+    {
+        using var launcher = new Harness("v1.0.0");
+        using var window = launcher.Start("");
+        try {
+            Harness.Xdotool("search --sync --name \"^Game is up to date$\"");
+            // The game runs once (an assembly that exits at once), then cannot be started at all.
+            var game = Path.Combine(launcher.Launcher, "game", "ashen-spire.exe");
+            File.Copy(typeof(JobTests).Assembly.Location, game, true);
+            Harness.Xdotool("search --sync --name \"^PLAY$\" mousemove --window %1 20 20 click 1");
+            Harness.Xdotool("search --sync --name \"^Game closed immediately\"");
+            File.WriteAllText(game, "");
+            Harness.Xdotool("search --sync --name \"^PLAY$\" mousemove --window %1 20 20 click 1");
+            Harness.Xdotool("search --sync --name \"^Access denied$\"");
+            launcher.Publish("v1.1.0");
+            Harness.Xdotool("search --sync --name \"^Check for updates$\" mousemove --window %1 5 5 click 1");
+            Harness.Xdotool("search --sync --name \"^Game is up to date$\"");
+            Assert.Equal("v1.1.0", launcher.Read("game/.version"));
+        } finally { window.Kill(); }
+    }
+    [Fact]
     public void UnderTheTempFolderOnlyDemoStarts()
     {
         using var launcher = new Harness("v1.0.0");

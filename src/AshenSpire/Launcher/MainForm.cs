@@ -197,7 +197,7 @@ internal sealed class MainForm : Form
             if (game is { HasExited: false }) { status.Text = "Game is already running"; return; }
             var executable = Install.GameBinary(GameDir) ?? throw new IOException("No game installed.");
             // Releases the handle of a previous run before tracking a new one.
-            game?.Dispose();
+            game?.Dispose(); game = null;
             game = Process.Start(new ProcessStartInfo(executable) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(executable)! });
             status.Text = "Starting game…";
             play.Enabled = false;
