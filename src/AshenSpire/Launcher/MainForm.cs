@@ -42,22 +42,22 @@ internal sealed class MainForm : Form
         ForeColor = Ink; Font = new("Segoe UI", 10); DoubleBuffered = true;
         using var icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("brand.ico");
         if (icon != null) Icon = new Icon(icon);
-        var p = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new(26), ColumnCount = 2, RowCount = 3 };
-        p.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 43.0f)); p.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 57.0f));
-        p.RowStyles.Add(new RowStyle(SizeType.Absolute, 82.0f)); p.RowStyles.Add(new RowStyle(SizeType.Percent, 100.0f)); p.RowStyles.Add(new RowStyle(SizeType.Absolute, 142.0f));
-        Controls.Add(p);
+        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new(26), ColumnCount = 2, RowCount = 3 };
+        layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 43.0f)); layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 57.0f));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 82.0f)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100.0f)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 142.0f));
+        Controls.Add(layout);
         var header = new Label { Text = "ASHEN SPIRE", Dock = DockStyle.Fill, ForeColor = Color.FromArgb(90, 46, 14), Font = new("Georgia", 30, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
-        p.Controls.Add(header, 0, 0); p.SetColumnSpan(header, 2);
+        layout.Controls.Add(header, 0, 0); layout.SetColumnSpan(header, 2);
         var hero = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new(0, 0, 24, 0) };
         // The image is copied into a Bitmap because Image.FromStream needs its stream kept open;
         // the copy lets the resource stream be disposed here.
         using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("hero.png")) if (s != null) using (var image = Image.FromStream(s)) hero.Image = new Bitmap(image);
-        p.Controls.Add(hero, 0, 1);
+        layout.Controls.Add(hero, 0, 1);
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = Paper, Padding = new(20) };
         title.Text = "The next climb awaits"; title.Dock = DockStyle.Top; title.Height = 65; title.Font = new("Georgia", 17, FontStyle.Bold); title.ForeColor = Bronze;
         notes.Dock = DockStyle.Fill; notes.ReadOnly = true; notes.BorderStyle = BorderStyle.None; notes.BackColor = Paper; notes.ForeColor = Ink; notes.Font = new("Segoe UI", 11); notes.DetectUrls = false;
         notes.Text = "Checking the latest raid build…";
-        panel.Controls.Add(notes); panel.Controls.Add(title); p.Controls.Add(panel, 1, 1);
+        panel.Controls.Add(notes); panel.Controls.Add(title); layout.Controls.Add(panel, 1, 1);
         var actions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 3, Padding = new(0, 16, 0, 0) };
         actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100.0f)); actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 175f)); actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180f));
         actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 28f)); actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 24f)); actions.RowStyles.Add(new RowStyle(SizeType.Percent, 100.0f));
@@ -70,7 +70,7 @@ internal sealed class MainForm : Form
         actions.Controls.Add(secondary, 1, 2);
         play.Text = "PLAY"; play.Dock = DockStyle.Fill; play.Margin = new(12, 6, 0, 0); play.BackColor = Color.FromArgb(216, 103, 42); play.ForeColor = Color.White; play.FlatStyle = FlatStyle.Flat; play.Font = new("Segoe UI", 19, FontStyle.Bold); play.Enabled = false; play.Click += async (_, _) => await Play();
         actions.Controls.Add(play, 2, 2);
-        p.Controls.Add(actions, 0, 2); p.SetColumnSpan(actions, 2);
+        layout.Controls.Add(actions, 0, 2); layout.SetColumnSpan(actions, 2);
         // Demo mode fills the panel without any network call. --screenshot needs a following path,
         // saves after a short delay so layout settles, then closes.
         Shown += async (_, _) => {
