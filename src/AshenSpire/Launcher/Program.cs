@@ -31,13 +31,13 @@ internal static class Program
     static int ApplyUpdate(string[] args)
     {
         // Expects exactly: flag, old launcher process id, old launcher path.
-        if (args.Length != 3 || !int.TryParse(args[1], out int process)) throw new IOException("Invalid update arguments.");
+        if (args.Length != 3 || !int.TryParse(args[1], out int processId)) throw new IOException("Invalid update arguments.");
         string current = Path.GetFullPath(Environment.ProcessPath!), target = Path.GetFullPath(args[2]), root = Path.GetDirectoryName(target)!;
         // Only replaces ashen-spire-launcher.exe, and only from the .launcher-next folder beside
         // it.
         if (Path.GetFileName(target) != "ashen-spire-launcher.exe" || !current.Equals(Path.Combine(root, ".launcher-next", "ashen-spire-launcher.exe"), StringComparison.OrdinalIgnoreCase)) throw new IOException("Unexpected launcher update location.");
         // Waits up to 30 s; ArgumentException means the old process already exited.
-        try { using var old = Process.GetProcessById(process); if (!SpinWait.SpinUntil(() => old.HasExited, 30000)) throw new IOException("Close the old launcher before updating."); } catch (ArgumentException) { }
+        try { using var old = Process.GetProcessById(processId); if (!SpinWait.SpinUntil(() => old.HasExited, 30000)) throw new IOException("Close the old launcher before updating."); } catch (ArgumentException) { }
         var backup = target + ".previous"; var replacement = Path.Combine(root, ".launcher-replacement");
         // The staged executable is running, so a copy is what gets moved into place.
         File.Copy(current, replacement, true);
