@@ -17,7 +17,10 @@ public sealed class UpdateTests
         // Publishes the launcher built at 1.1.0, as the README does.
         using (var build = Process.Start(new ProcessStartInfo("dotnet", $"build \"{Source}\" -v q -nodeReuse:false -p:UseSharedCompilation=false -p:Version=1.1.0 -o \"{Path.Combine(launcher.Release, "ashen-spire-launcher-windows")}\"") { UseShellExecute = false })!) Assert.Equal(0, Harness.Exit(build));
         using var old = launcher.Start("");
-        Harness.Xdotool("search --sync --onlyvisible --name \"^Update launcher$\" mousemove --window %1 3 3 click 1");
+        // The button first shows at its panel's corner, over Check for updates, and is laid out
+        // before the versions line names the latest release.
+        Harness.Xdotool("search --sync --name \"Latest: v1\\.1\\.0\"");
+        Harness.Xdotool("search --onlyvisible --name \"^Update launcher$\" mousemove --window %1 3 3 click 1");
         Assert.Equal(0, Harness.Exit(old));
         // The new launcher runs once its window shows its version; the test then closes it.
         Harness.Xdotool("search --sync --name \"Launcher: 1\\.1\\.0\" windowkill %1");
